@@ -13,7 +13,6 @@ using System.Web.Script.Serialization;
 using System.Xml;
 using Microsoft.Win32;
 using SwymServer;
-using SwymResources;
 using System.Net.Http;
 
 namespace loginManagerUtils
@@ -916,6 +915,87 @@ namespace loginManagerUtils
             {
             }
            
+        }
+
+        public static string GetSpaceURL()
+        {
+            return GetPlatformServiceURL("3dspace");
+        }
+
+        public static string GetRegistryURL()
+        {
+            return GetPlatformServiceURL("registry");
+        }
+
+        /// <summary>
+        /// The url of the service with this id in the first platform entry, found as InitPlatform
+        /// finds "3ddashboard". Empty when it is missing.
+        /// </summary>
+        private static string GetPlatformServiceURL(string iServiceId)
+        {
+            string url = "";
+            InitPlatform();
+            try
+            {
+                dynamic services = mPlatforms[0]["services"];
+                for (int i = 0; i < services.Length; i++)
+                {
+                    if (services[i].ContainsKey("id") && Convert.ToString(services[i]["id"]).Equals(iServiceId, StringComparison.OrdinalIgnoreCase))
+                    {
+                        url = services[i]["url"];
+                        break;
+                    }
+                }
+            }
+            catch
+            {
+            }
+            return url;
+        }
+
+        /// <summary>
+        /// The name of the current tenant in the platform list. Empty when it is missing.
+        /// </summary>
+        public static string getTenantName()
+        {
+            string tenantName = "";
+            string tenantId = GetTenantId();
+            InitPlatform();
+            try
+            {
+                foreach (dynamic platform in mPlatforms)
+                {
+                    if (Convert.ToString(platform["id"]) == tenantId)
+                    {
+                        tenantName = platform["name"];
+                        break;
+                    }
+                }
+            }
+            catch
+            {
+            }
+            return tenantName;
+        }
+
+        /// <summary>
+        /// Keeps the captured sign-in page data. Null clears it.
+        /// </summary>
+        public static void SetLoginInformation(string iLoginInformation)
+        {
+            setHTMLmyProfile(iLoginInformation);
+        }
+
+        /// <summary>
+        /// Makes the signed-in user's cookie the current CAS cookie once the server accepts it, as
+        /// SyncSWCasCookie does.
+        /// </summary>
+        public static void SetLoggedInUserCASCookie(string iCookie)
+        {
+            if (CheckCasCookie(GetPassportUrl(), iCookie))
+            {
+                mCASCookie = iCookie;
+            }
         }
 
         public static string GetMyAppsUrls()
