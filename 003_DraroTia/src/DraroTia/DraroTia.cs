@@ -161,7 +161,7 @@ namespace DraroTia
             }
             catch (System.Exception ex)
             {
-                // The user sees the message box, and login then still throws NoNetwork.
+                // The user sees the message box, and login then still throws NO_INTERNET_ACCESS.
                 MessageBox.Show(ex.Message, "Login Error");
                 return false;
             }
@@ -200,10 +200,10 @@ namespace DraroTia
         public LoginResponse login()
         {
             // This is checked before the cached-login lookup, so even a signed-in user gets
-            // NoNetwork when the server is unreachable.
+            // NO_INTERNET_ACCESS when the server is unreachable.
             if (!isAuthenticationServerReachable())
             {
-                throw new LoginManagerException(loginManagerStatusCode.NoNetwork);
+                throw new LoginManagerException(loginManagerStatusCode.NO_INTERNET_ACCESS);
             }
             
             lock (notificationLock)
@@ -448,7 +448,7 @@ namespace DraroTia
 
         /// <summary>
         /// If the stored CAS cookie fails the check, this logs out and runs the interactive login
-        /// once. That can show a dialog or throw NoNetwork. Returns empty when the re-login yields
+        /// once. That can show a dialog or throw NO_INTERNET_ACCESS. Returns empty when the re-login yields
         /// no user.
         /// </summary>
         public string getCASCookie()
@@ -549,6 +549,31 @@ namespace DraroTia
         private LoginResponse _response;
         private LoginManagerClient mParent;
         private loginManagerUtils.langCode mUiLangCode;
+
+        public LoginForm(LoginManagerClient parent, loginManagerUtils.langCode uiLangCode, bool logout)
+        {
+            InitializeComponent();
+            mParent = parent;
+            mUiLangCode = uiLangCode;
+            resetPwdUrl = LoginMgrUtils.getLoginManagerRegStr("resetPwdUrl");
+            createAccUrl = LoginMgrUtils.getLoginManagerRegStr("createAccUrl");
+            browserControl.ObjectForScripting = new ScriptManager(this);
+            browserControl.DocumentCompleted += browserControl_DocumentCompleted;
+
+            loginPageUrl = logout ? getLogoutPageUrl() : getLoginPageUrl();
+            browserControl.Navigate(loginPageUrl);
+
+            // The ActiveX browser exists once Navigate has run; Mono's WebBrowser has none.
+            try
+            {
+                object activeX = browserControl.ActiveXInstance;
+                new ComAwareEventInfo(typeof(DWebBrowserEvents2_Event), "BeforeNavigate2").AddEventHandler(activeX, new DWebBrowserEvents2_BeforeNavigate2EventHandler(webBrowser_BeforeNavigate2));
+                new ComAwareEventInfo(typeof(DWebBrowserEvents2_Event), "FileDownload").AddEventHandler(activeX, new DWebBrowserEvents2_FileDownloadEventHandler(LoginForm_FileDownload));
+            }
+            catch (NotSupportedException)
+            {
+            }
+        }
 
         public LoginResponse response
         {
