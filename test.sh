@@ -4,6 +4,8 @@
 set -e
 cd "$(dirname "$0")"
 dotnet build tests/Security.Tests.csproj -nologo -v q
+gcc -shared -fPIC -O2 -o out/libwinstubs.so stubs/native/winstubs.c
+cp stubs/native/*.dll.config out/
 export HOME="$(mktemp -d)"
 set +e
 xvfb-run -a mono out/nunit/nunit3-console.exe out/Security.Tests.dll --inprocess --noresult --workers=1 > out/test.log 2>&1
