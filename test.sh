@@ -4,6 +4,8 @@
 set -e
 cd "$(dirname "$0")"
 dotnet build tests/Security.Tests.csproj -nologo -v q
+dotnet build stubs/StandInServer/StandInServer.csproj -nologo -v q
+dotnet build example/Example.csproj -nologo -v q
 gcc -shared -fPIC -O2 -o out/libwinstubs.so stubs/native/winstubs.c
 cp stubs/native/*.dll.config out/
 export HOME="$(mktemp -d)"

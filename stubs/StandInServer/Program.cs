@@ -1,0 +1,244 @@
+// Stand-in for the sign-in (CAS), myApps, 3DSpace, 3DSwym and HomeByMe OAuth web services and
+// for the launcher settings the library reads (tests only).
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Collections.Specialized;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Security;
+using System.Security.Cryptography;
+using System.Text;
+using System.Threading;
+using System.Web;
+using System.Web.Script.Serialization;
+using Microsoft.Win32;
+
+class Req { public string M, Path, Accept, User; public NameValueCollection Q, F; public Dictionary<string, string> C; }
+
+class Rep
+{
+    public int S = 200; public string T = "text/plain", Loc, Ck; public byte[] B = new byte[0];
+    public Rep(int s = 200, string body = "", string t = "text/plain") { S = s; B = Encoding.UTF8.GetBytes(body); T = t; }
+}
+
+static class Program
+{
+    static string Base, Dir = AppDomain.CurrentDomain.BaseDirectory;
+    static Dictionary<string, string[]> Users = new Dictionary<string, string[]>();
+    static HashSet<string> Clients;
+    static ConcurrentDictionary<string, string> Tgts = new ConcurrentDictionary<string, string>(), Spaces = new ConcurrentDictionary<string, string>();
+    static ConcurrentDictionary<string, string[]> Codes = new ConcurrentDictionary<string, string[]>();
+    static byte[] Key = Bytes(32);
+    static JavaScriptSerializer Js = new JavaScriptSerializer();
+
+    static byte[] Bytes(int n) { var b = new byte[n]; using (var r = RandomNumberGenerator.Create()) r.GetBytes(b); return b; }
+    static string Rnd() { return BitConverter.ToString(Bytes(16)).Replace("-", ""); }
+    static string[] Lines(string f) { return File.ReadAllLines(Path.Combine(Dir, "..", "stubs", f)).Select(l => l.Trim()).Where(l => l.Length > 0 && l[0] != '#').ToArray(); }
+    static Rep Json(object o, int s = 200) { return new Rep(s, Js.Serialize(o), "application/json"); }
+
+    static int Main(string[] a)
+    {
+        if (a.Length == 2 && a[0] == "serve") return Serve(int.Parse(a[1]));
+        if (a.Length == 4 && a[0] == "settings") return Settings(a[1], a[2], a[3]);
+        Console.Error.WriteLine("usage: serve PORT | settings BASEURL passport|loginserver TENANT (after signing in with the browser stand-in)");
+        return 2;
+    }
+
+    static void Set(string key, string name, object v, RegistryValueKind k = RegistryValueKind.String)
+    {
+        using (var r = Registry.CurrentUser.CreateSubKey(key)) r.SetValue(name, v, k);
+    }
+
+    static int Settings(string url, string mode, string tenant)
+    {
+        const string online = "SOFTWARE\\SolidWorks\\Licenses\\Online";
+        if (mode == "passport")
+        {
+            // The launcher shares the session of the browser stand-in: its CASTGC cookie for this host, if signed in.
+            string jar = Path.Combine(Environment.GetEnvironmentVariable("HOME") ?? "", ".standin-browser", "cookies.txt"), host = new Uri(url).Host;
+            string cas = File.Exists(jar) ? File.ReadAllLines(jar).Select(l => l.Split('\t')).Where(c => c.Length == 7 && c[0].EndsWith(host) && c[5] == "CASTGC")
+                .Select(c => c[6]).LastOrDefault() ?? "" : "";
+            string f = SwymServer.SWSystemHelper.GetLauncherParamsFile(), u = SecurityElement.Escape(url);
+            Directory.CreateDirectory(Path.GetDirectoryName(f));
+            File.WriteAllText(f, "<SWXAppLauncher><Eenvironment T3DSWYMER_CAS_URL=\"" + u + "\"/><Params CasCookie=\"" + SecurityElement.Escape(cas) + "\" MyAppsURL=\"" + u
+                + "/myapps\" Tenant=\"" + SecurityElement.Escape(tenant) + "\"/></SWXAppLauncher>");
+            using (var r = Registry.CurrentUser.OpenSubKey(online, true)) if (r != null) r.DeleteValue("SolidWorks", false);
+        }
+        else if (mode == "loginserver")
+        {
+            Set(online, "SolidWorks", 1, RegistryValueKind.DWord);
+            Set("Software\\SolidWorks\\LoginManager", "SolidworksLoginBaseUrl", url);
+            Set("Software\\SolidWorks\\LoginManager", "SolidworksLoginPageUrl", url + "/nidp/app/login?id=swapp&option=credential&lang=en");
+        }
+        else return 2;
+        Set("Software\\Tellenix Systemes\\SolidWorksPDM\\Servers\\3DEXPERIENCE", "TenantId", tenant);
+        Set("Software\\Tellenix Systemes\\DSDrive", "SelectedDriveId", tenant);
+        Set("Software\\Tellenix Systemes\\DSDrive\\" + tenant, "TenantId", tenant);
+        return 0;
+    }
+
+    static int Serve(int port)
+    {
+        Base = "http://127.0.0.1:" + port;
+        foreach (var l in Lines("users.txt")) { var p = l.Split(new[] { ':' }, 4); Users[p[0]] = p.Skip(1).ToArray(); }
+        Clients = new HashSet<string>(Lines("clients.txt"));
+        var hl = new HttpListener();
+        hl.Prefixes.Add(Base + "/");
+        hl.Start();
+        Console.WriteLine("listening on " + Base);
+        while (true) { var c = hl.GetContext(); ThreadPool.QueueUserWorkItem(_ => Run(c)); }
+    }
+
+    static void Run(HttpListenerContext c)
+    {
+        var o = c.Response;
+        try
+        {
+            var q = c.Request;
+            var r = new Req { M = q.HttpMethod, Path = q.Url.AbsolutePath, Accept = q.Headers["Accept"] ?? "", Q = q.QueryString, C = new Dictionary<string, string>() };
+            foreach (var kv in (q.Headers["Cookie"] ?? "").Split(';'))
+            {
+                int i = kv.IndexOf('=');
+                if (i > 0) r.C[kv.Substring(0, i).Trim()] = kv.Substring(i + 1).Trim();
+            }
+            using (var s = new StreamReader(q.InputStream)) r.F = HttpUtility.ParseQueryString(q.HasEntityBody ? s.ReadToEnd() : "");
+            string t;
+            if (r.C.TryGetValue("CASTGC", out t)) Tgts.TryGetValue(t, out r.User);
+            var p = Handle(r);
+            o.StatusCode = p.S;
+            o.ContentType = p.T;
+            if (p.Loc != null) o.AddHeader("Location", p.Loc);
+            if (p.Ck != null) o.AddHeader("Set-Cookie", p.Ck);
+            o.ContentLength64 = p.B.Length;
+            o.OutputStream.Write(p.B, 0, p.B.Length);
+        }
+        catch (Exception e) { Console.Error.WriteLine(e); o.StatusCode = 500; }
+        try { o.Close(); } catch { }
+    }
+
+    static Rep Form(string action, string err)
+    {
+        return new Rep(200, "<html><body><p>" + HttpUtility.HtmlEncode(err) + "</p><form method=\"post\" action=\"" + HttpUtility.HtmlAttributeEncode(action)
+            + "\"><input name=\"username\"/><input name=\"password\" type=\"password\"/><button>Sign in</button></form></body></html>", "text/html");
+    }
+
+    static bool Local(string s) { return s != null && (s == Base || s.StartsWith(Base + "/")); }
+    static string Plus(string url, string q) { return url + (url.Contains("?") ? "&" : "?") + q; }
+    static Rep Redirect(string loc) { return new Rep(302) { Loc = loc }; }
+    static object Me(string u) { return new { username = u, tenant = Users[u][1] }; }
+    static object Platform(string[] u, bool services)
+    {
+        if (!services) return new { id = u[1], name = u[2] };
+        return new { id = u[1], name = u[2], services = new[] { new { id = "3ddashboard", url = Base + "/dashboard" }, new { id = "3dspace", url = Base + "/space" }, new { id = "registry", url = Base + "/registry" } } };
+    }
+
+    static Rep Handle(Req r)
+    {
+        string p = r.Path, svc = r.Q["service"], u = r.User;
+        bool json = r.Accept.Contains("application/json");
+        if (r.M == "POST" && (p == "/" || p == "/nidp/app/login" || p == "/cas/login"))
+        {
+            string n = r.F["username"], pw = r.F["password"];
+            if (string.IsNullOrEmpty(n)) return new Rep(400, "missing username");
+            string[] e;
+            if (!Users.TryGetValue(n, out e) || e[0] != pw)
+                return json ? Json(new { error = "invalid user name or password" }, 401) : Form(p + (svc != null ? "?service=" + Uri.EscapeDataString(svc) : ""), "Invalid user name or password.");
+            string tgt = "TGT-" + Rnd();
+            Tgts[tgt] = n;
+            var ok = json ? Json(new { username = n, access_token = tgt }) : Redirect(Local(svc) ? svc : Base + "/3DPassport/my-profile");
+            ok.Ck = "CASTGC=" + tgt + "; Path=/";
+            return ok;
+        }
+        if (r.M == "POST" && p == "/hbm/oauth/token") return Token(r.F);
+        if (r.M != "GET") return new Rep(405, "method not allowed");
+        switch (p)
+        {
+            case "/": return new Rep(200, "ok");
+            case "/nidp/app/login": return Form("/nidp/app/login", "");
+            case "/cas/login":
+                if (u == null) return Form("/cas/login" + (svc != null ? "?service=" + Uri.EscapeDataString(svc) : ""), "");
+                if (svc == null) return Redirect(Base + "/3DPassport/my-profile");
+                if (!Local(svc)) return Redirect(Plus(svc, "ticket=ST-" + Rnd()));
+                var s = new Uri(svc);
+                return Handle(new Req { M = "GET", Path = s.AbsolutePath, Accept = r.Accept, Q = HttpUtility.ParseQueryString(s.Query), F = new NameValueCollection(), C = r.C, User = u });
+            case "/3DPassport/my-profile":
+                return u != null ? Json(Me(u)) : Redirect(Base + "/cas/login?service=" + Uri.EscapeDataString(Base + "/3DPassport/my-profile"));
+            case "/api/authenticated/user/me": return u != null ? Json(Me(u)) : new Rep(401, "unauthorized");
+            case "/cas/logout":
+                string t;
+                if (r.C.TryGetValue("CASTGC", out t)) Tgts.TryRemove(t, out t);
+                return new Rep(200, "signed out") { Ck = "CASTGC=; Path=/; Expires=Thu, 01 Jan 1970 00:00:00 GMT" };
+            case "/myapps/api/v1/public/services/":
+                return Json(new { platforms = Users.Values.GroupBy(x => x[1]).Select(g => Platform(g.First(), true)) });
+            case "/space/":
+                string tn = r.Q["tenant"];
+                if (u == null || tn != Users[u][1]) return new Rep(403, "forbidden");
+                string ss = Rnd();
+                Spaces[ss] = tn;
+                return new Rep(200, "ok") { Ck = "SPACESESSION=" + ss + "; Path=/space" };
+            case "/space/ticket/get":
+                string sid, st;
+                return new Rep(200, r.C.TryGetValue("SPACESESSION", out sid) && Spaces.TryGetValue(sid, out st) && st == r.Q["tenant"]
+                    ? "ticket=" + Rnd() + "\nstatus=success" : "status=failure");
+            case "/hbm/oauth/authorize": return Authorize(r.Q);
+        }
+        bool pic = p.StartsWith("/swym/api/user/getpicture/login/") && p.EndsWith("/format/normal");
+        if (!pic && !new[] { "/myapps/api/v1/services/", "/myapps/api/pull/self", "/myapps/apps/compassrich", "/myapps/user/startup", "/swym/api/index/tk" }.Contains(p))
+            return new Rep(404, "not found");
+        if (u == null) return new Rep(401, "unauthorized");
+        if (pic)
+        {
+            string n = p.Split('/')[6];
+            if (!Users.ContainsKey(n)) return new Rep(404, "not found");
+            int h = n.Aggregate(17, (a, ch) => a * 31 + ch) & 0xFFFFFF;
+            using (var b = new Bitmap(64, 64))
+            using (var m = new MemoryStream())
+            {
+                using (var g = Graphics.FromImage(b)) g.Clear(Color.FromArgb(255, Color.FromArgb(h)));
+                b.Save(m, ImageFormat.Png);
+                return new Rep(200, "", "image/png") { B = m.ToArray() };
+            }
+        }
+        switch (p)
+        {
+            case "/myapps/api/v1/services/": return Json(new { platforms = new[] { Platform(Users[u], true) } });
+            case "/myapps/api/pull/self": return Json(new { platforms = new[] { Platform(Users[u], false) } });
+            case "/myapps/apps/compassrich":
+                return new Rep(200, "<apps><app><ID>X3Ddash_AP</ID><launchINFOS>" + SecurityElement.Escape(Base) + "/dashboard</launchINFOS></app></apps>", "text/xml");
+            case "/myapps/user/startup": return Json(new { swym = new[] { new { url = Base + "/swym" } } });
+            default: return Json(new { result = new { ServerToken = Rnd() } });
+        }
+    }
+
+    static Rep Authorize(NameValueCollection q)
+    {
+        string cl = q["client_id"], ru = q["redirect_uri"], state = q["state"];
+        Uri uri;
+        if (q["response_type"] != "code" || cl == null || !Clients.Contains(cl) || ru == null || !(ru.StartsWith("http://127.0.0.1:") || ru.StartsWith("http://localhost:"))
+            || !Uri.TryCreate(ru, UriKind.Absolute, out uri) || (uri.Host != "127.0.0.1" && uri.Host != "localhost"))
+            return Json(new { error = "invalid_request" }, 400);
+        string code = Rnd();
+        Codes[code] = new[] { cl, ru };
+        return Redirect(Plus(ru, "code=" + code + (state != null ? "&state=" + Uri.EscapeDataString(state) : "")));
+    }
+
+    static string B64(byte[] b) { return Convert.ToBase64String(b).TrimEnd('=').Replace('+', '-').Replace('/', '_'); }
+    static string B64(string s) { return B64(Encoding.UTF8.GetBytes(s)); }
+
+    static Rep Token(NameValueCollection f)
+    {
+        string code = f["code"] ?? "";
+        string[] c;
+        lock (Codes)
+            if (f["grant_type"] != "authorization_code" || !Codes.TryGetValue(code, out c) || c[0] != f["client_id"] || c[1] != f["redirect_uri"] || !Codes.TryRemove(code, out c))
+                return Json(new { error = "invalid_grant" }, 400);
+        long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+        string jwt = B64("{\"alg\":\"HS256\",\"typ\":\"JWT\"}") + "." + B64(Js.Serialize(new { sub = c[0], iat = now, exp = now + 3600 }));
+        using (var h = new HMACSHA256(Key)) jwt += "." + B64(h.ComputeHash(Encoding.ASCII.GetBytes(jwt)));
+        return Json(new { access_token = jwt, token_type = "Bearer", expires_in = 3600 });
+    }
+}
