@@ -239,6 +239,7 @@ static class Program
         long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
         string jwt = B64("{\"alg\":\"HS256\",\"typ\":\"JWT\"}") + "." + B64(Js.Serialize(new { sub = c[0], iat = now, exp = now + 3600 }));
         using (var h = new HMACSHA256(Key)) jwt += "." + B64(h.ComputeHash(Encoding.ASCII.GetBytes(jwt)));
+        Console.WriteLine("issued token " + jwt);
         return Json(new { access_token = jwt, token_type = "Bearer", expires_in = 3600 });
     }
 }

@@ -1,0 +1,111 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Text.RegularExpressions;
+using System.Threading;
+using NUnit.Framework;
+using DraroTia;
+
+namespace Security.Tests
+{
+    /// <summary>
+    /// Passport mode and HomeByMe against stubs/StandInServer, signed in with the browser stand-in, as the README starts them.
+    /// </summary>
+    public class StandInTests
+    {
+        static readonly string Out = TestContext.CurrentContext.TestDirectory;
+        static readonly string Stubs = Path.GetFullPath(Path.Combine(Out, "..", "stubs"));
+        Process mServer;
+        string mBaseUrl;
+        readonly System.Collections.Concurrent.ConcurrentQueue<string> mServerLines = new System.Collections.Concurrent.ConcurrentQueue<string>();
+
+        static string Run(string file, string args)
+        {
+            ProcessStartInfo info = new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true };
+            using (Process p = Process.Start(info))
+            {
+                string output = p.StandardOutput.ReadToEnd();
+                p.WaitForExit();
+                Assert.AreEqual(0, p.ExitCode, file + " " + args);
+                return output;
+            }
+        }
+
+        [OneTimeSetUp]
+        public void StartStandIns()
+        {
+            // As example/App.config: Mono holds a connection until its reply is closed.
+            ServicePointManager.DefaultConnectionLimit = 1000;
+            Environment.SetEnvironmentVariable("PATH", Stubs + ":" + Environment.GetEnvironmentVariable("PATH"));
+            int port = 19000 + new Random().Next(500);
+            mBaseUrl = "http://127.0.0.1:" + port;
+            mServer = Process.Start(new ProcessStartInfo("mono", Path.Combine(Out, "StandInServer.exe") + " serve " + port) { UseShellExecute = false, RedirectStandardOutput = true });
+            StringAssert.StartsWith("listening on", mServer.StandardOutput.ReadLine());
+            new Thread(() => { string line; while ((line = mServer.StandardOutput.ReadLine()) != null) mServerLines.Enqueue(line); }) { IsBackground = true }.Start();
+            Run(Path.Combine(Stubs, "xdg-open"), "--sign-in " + mBaseUrl + " alice Wonder1and");
+            Run("mono", Path.Combine(Out, "StandInServer.exe") + " settings " + mBaseUrl + " passport R1132100001");
+            loginManagerUtils.SWHttpService.mPassportUrl = null;
+        }
+
+        [OneTimeTearDown]
+        public void StopStandIns()
+        {
+            mServer.Kill();
+        }
+
+        static string CasCookieInBrowserJar()
+        {
+            string jar = Path.Combine(Environment.GetEnvironmentVariable("HOME"), ".standin-browser", "cookies.txt");
+            return File.ReadAllLines(jar).Select(l => l.Split('\t')).Single(f => f.Length == 7 && f[5] == "CASTGC")[6];
+        }
+
+        [Test]
+        public void PassportJobsReturnWhatTheStandInIssued()
+        {
+            LoginManagerClient client = new LoginManagerClient();
+            Assert.AreEqual(mBaseUrl + "/dashboard", client.getPlatformURL());
+            Assert.AreEqual(mBaseUrl + "/registry", client.getRegistryURL());
+            Assert.AreEqual(mBaseUrl, client.getPassportURL());
+            Assert.AreEqual(mBaseUrl + "/myapps", client.getmyAppsURL());
+            Assert.AreEqual(mBaseUrl + "/swym", client.get3DSwymURL());
+            Assert.AreEqual(mBaseUrl + "/space", client.getSpaceURL());
+            Assert.AreEqual("R1132100001", client.getTenantId());
+            Assert.AreEqual("Alice Design", client.getTenantName());
+            Assert.AreEqual("R1132100001", client.getTenantIds());
+
+            string cookie = CasCookieInBrowserJar();
+            StringAssert.StartsWith("TGT-", cookie);
+            Assert.AreEqual(cookie, client.GetCookie());
+            Assert.AreEqual(cookie, client.getCASCookie());
+            Assert.AreEqual(cookie, client.getAccessToken());
+
+            string ticket = client.getLoginTicket(mBaseUrl + "/space");
+            StringAssert.IsMatch("^[0-9A-F]{32}$", ticket);
+            Assert.AreNotEqual(ticket, client.getLoginTicket(mBaseUrl + "/space"));
+        }
+
+        [Test]
+        public void HomeByMeBrowserSignInKeepsTheIssuedToken()
+        {
+            LoginManagerClient.HomeByMeLoginBrowser(mBaseUrl + "/hbm", "hbm-desktop");
+            string token = LoginManagerClient.getHBMAccessToken();
+            Thread.Sleep(200);
+            CollectionAssert.Contains(mServerLines.ToArray(), "issued token " + token);
+            Assert.IsFalse(LoginManagerClient.isByMePlatformTokenExpired(token));
+        }
+
+        [Test]
+        public void StopHBMListenerEndsAWaitingSignIn()
+        {
+            // An unknown client: the server never redirects back, so the sign-in waits on its listener.
+            Thread signIn = new Thread(() => LoginManagerClient.HomeByMeLoginBrowser(mBaseUrl + "/hbm", "unknown-client"));
+            signIn.Start();
+            Thread.Sleep(1500);
+            Assert.IsTrue(signIn.IsAlive);
+            new LoginManagerClient().stopHBMListener();
+            Assert.IsTrue(signIn.Join(5000));
+        }
+    }
+}
