@@ -97,6 +97,51 @@ namespace Security.Tests
         }
 
         [Test]
+        public void ProxyCredentialsArePromptedOnceStoredReadBackAndClearedByReset()
+        {
+            int proxyPort = 19600 + new Random().Next(300);
+            string proxy = "http://127.0.0.1:" + proxyPort;
+            string config = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            Process proxyServer = Process.Start(new ProcessStartInfo("mono", Path.Combine(Out, "StandInServer.exe") + " proxy " + proxyPort + " " + mBaseUrl) { UseShellExecute = false, RedirectStandardOutput = true });
+            try
+            {
+                StringAssert.StartsWith("proxy listening", proxyServer.StandardOutput.ReadLine());
+                // A passport name that only the proxy reaches, in launcher settings of their own.
+                Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
+                Run("mono", Path.Combine(Out, "StandInServer.exe") + " settings http://passport.standin:" + new Uri(mBaseUrl).Port + " passport R1132100001");
+                Func<string, int> prompts = input =>
+                {
+                    ProcessStartInfo info = new ProcessStartInfo("mono", Path.Combine(Out, "Example.exe") + " tenants") { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
+                    info.EnvironmentVariables["http_proxy"] = proxy;
+                    using (Process p = Process.Start(info))
+                    {
+                        p.StandardInput.Write(input);
+                        p.StandardInput.Close();
+                        p.StandardOutput.ReadToEnd();
+                        string errors = p.StandardError.ReadToEnd();
+                        p.WaitForExit();
+                        return Regex.Matches(errors, "proxy user name").Count;
+                    }
+                };
+                // A wrong password is not stored, so the next lookup prompts again.
+                Assert.GreaterOrEqual(prompts("alice\nwrong\n"), 1);
+                Assert.AreEqual(1, prompts("alice\nWonder1and\n"));
+                Assert.AreEqual(0, prompts(""));
+
+                loginManagerUtils.SWHttpService.InitializeProxyCredential(new Uri(proxy).Host);
+                Assert.AreEqual("alice", loginManagerUtils.SWHttpService.GetProxyUsername());
+                Assert.AreEqual("Wonder1and", loginManagerUtils.SWHttpService.GetProxyPassword());
+                loginManagerUtils.SWHttpService.Reset();
+                Assert.AreEqual(1, prompts("alice\nWonder1and\n"));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", null);
+                proxyServer.Kill();
+            }
+        }
+
+        [Test]
         public void StopHBMListenerEndsAWaitingSignIn()
         {
             // An unknown client: the server never redirects back, so the sign-in waits on its listener.

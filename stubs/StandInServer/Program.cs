@@ -44,7 +44,8 @@ static class Program
     {
         if (a.Length == 2 && a[0] == "serve") return Serve(int.Parse(a[1]));
         if (a.Length == 4 && a[0] == "settings") return Settings(a[1], a[2], a[3]);
-        Console.Error.WriteLine("usage: serve PORT | settings BASEURL passport|loginserver TENANT (after signing in with the browser stand-in)");
+        if (a.Length == 3 && a[0] == "proxy") return Proxy(int.Parse(a[1]), new Uri(a[2]));
+        Console.Error.WriteLine("usage: serve PORT | proxy PORT SERVERURL | settings BASEURL passport|loginserver TENANT (after signing in with the browser stand-in)");
         return 2;
     }
 
@@ -241,5 +242,76 @@ static class Program
         using (var h = new HMACSHA256(Key)) jwt += "." + B64(h.ComputeHash(Encoding.ASCII.GetBytes(jwt)));
         Console.WriteLine("issued token " + jwt);
         return Json(new { access_token = jwt, token_type = "Bearer", expires_in = 3600 });
+    }
+
+    // An HTTP proxy that asks for Basic credentials of a user in users.txt (407 without them) and
+    // relays each request it accepts to the stand-in server, whatever host it names: .NET sends no
+    // request for a loopback address through a proxy, so the library is given a name that only
+    // this proxy reaches. One request a connection once relayed.
+    static int Proxy(int port, Uri server)
+    {
+        foreach (var l in Lines("users.txt")) { var p = l.Split(new[] { ':' }, 4); Users[p[0]] = p.Skip(1).ToArray(); }
+        var tl = new System.Net.Sockets.TcpListener(IPAddress.Loopback, port);
+        tl.Start();
+        Console.WriteLine("proxy listening on 127.0.0.1:" + port);
+        while (true) { var c = tl.AcceptTcpClient(); ThreadPool.QueueUserWorkItem(_ => Relay(c, server)); }
+    }
+
+    static string ReadHead(Stream s)
+    {
+        var b = new List<byte>();
+        int x;
+        while ((x = s.ReadByte()) >= 0)
+        {
+            b.Add((byte)x);
+            int n = b.Count;
+            if (n >= 4 && b[n - 4] == '\r' && b[n - 3] == '\n' && b[n - 2] == '\r' && b[n - 1] == '\n') return Encoding.ASCII.GetString(b.ToArray());
+        }
+        return null;
+    }
+
+    static void Relay(System.Net.Sockets.TcpClient c, Uri server)
+    {
+        using (c)
+        using (var s = c.GetStream())
+        {
+            try
+            {
+                string head;
+                while ((head = ReadHead(s)) != null)
+                {
+                    var lines = head.Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
+                    var first = lines[0].Split(' ');
+                    var hs = lines.Skip(1).Select(h => h.Split(new[] { ':' }, 2)).Where(h => h.Length == 2).ToList();
+                    var len = hs.Where(h => h[0].Trim().ToLowerInvariant() == "content-length").Select(h => int.Parse(h[1].Trim())).FirstOrDefault();
+                    var body = new byte[len];
+                    for (int i = 0, n; i < len && (n = s.Read(body, i, len - i)) > 0; i += n) { }
+                    var auth = hs.Where(h => h[0].Trim().ToLowerInvariant() == "proxy-authorization").Select(h => h[1].Trim()).FirstOrDefault() ?? "";
+                    string[] up = null, u;
+                    if (auth.StartsWith("Basic ")) up = Encoding.UTF8.GetString(Convert.FromBase64String(auth.Substring(6))).Split(new[] { ':' }, 2);
+                    if (up == null || up.Length != 2 || !Users.TryGetValue(up[0], out u) || u[0] != up[1])
+                    {
+                        var r = Encoding.ASCII.GetBytes("HTTP/1.1 407 Proxy Authentication Required\r\nProxy-Authenticate: Basic realm=\"stand-in proxy\"\r\nContent-Length: 0\r\n\r\n");
+                        s.Write(r, 0, r.Length);
+                        continue;
+                    }
+                    var target = new Uri(first[1]);
+                    using (var t = new System.Net.Sockets.TcpClient(server.Host, server.Port))
+                    using (var ts = t.GetStream())
+                    {
+                        var sb = new StringBuilder(first[0] + " " + target.PathAndQuery + " HTTP/1.1\r\n");
+                        foreach (var h in hs)
+                            if (!h[0].Trim().StartsWith("Proxy-", StringComparison.OrdinalIgnoreCase) && !new[] { "connection", "host" }.Contains(h[0].Trim().ToLowerInvariant()))
+                                sb.Append(h[0] + ":" + h[1] + "\r\n");
+                        var req = Encoding.ASCII.GetBytes(sb.Append("Host: " + server.Authority + "\r\nConnection: close\r\n\r\n").ToString());
+                        ts.Write(req, 0, req.Length);
+                        ts.Write(body, 0, body.Length);
+                        ts.CopyTo(s);
+                    }
+                    return;
+                }
+            }
+            catch (Exception e) { Console.Error.WriteLine(e.Message); }
+        }
     }
 }
