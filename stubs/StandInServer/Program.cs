@@ -1,5 +1,5 @@
-// Stand-in for the sign-in (CAS), myApps, 3DSpace, 3DSwym and HomeByMe OAuth web services and
-// for the launcher settings the library reads (tests only).
+// Stand-in for the sign-in (CAS), myApps, 3DSpace, 3DSwym and HomeByMe OAuth web services, for an
+// HTTP proxy that asks for credentials, and for the launcher settings the library reads (tests only).
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -38,6 +38,7 @@ static class Program
     static byte[] Bytes(int n) { var b = new byte[n]; using (var r = RandomNumberGenerator.Create()) r.GetBytes(b); return b; }
     static string Rnd() { return BitConverter.ToString(Bytes(16)).Replace("-", ""); }
     static string[] Lines(string f) { return File.ReadAllLines(Path.Combine(Dir, "..", "stubs", f)).Select(l => l.Trim()).Where(l => l.Length > 0 && l[0] != '#').ToArray(); }
+    static void LoadUsers() { foreach (var l in Lines("users.txt")) { var p = l.Split(new[] { ':' }, 4); Users[p[0]] = p.Skip(1).ToArray(); } }
     static Rep Json(object o, int s = 200) { return new Rep(s, Js.Serialize(o), "application/json"); }
 
     static int Main(string[] a)
@@ -85,7 +86,7 @@ static class Program
     static int Serve(int port)
     {
         Base = "http://127.0.0.1:" + port;
-        foreach (var l in Lines("users.txt")) { var p = l.Split(new[] { ':' }, 4); Users[p[0]] = p.Skip(1).ToArray(); }
+        LoadUsers();
         Clients = new HashSet<string>(Lines("clients.txt"));
         var hl = new HttpListener();
         hl.Prefixes.Add(Base + "/");
@@ -250,7 +251,7 @@ static class Program
     // this proxy reaches. One request a connection once relayed.
     static int Proxy(int port, Uri server)
     {
-        foreach (var l in Lines("users.txt")) { var p = l.Split(new[] { ':' }, 4); Users[p[0]] = p.Skip(1).ToArray(); }
+        LoadUsers();
         var tl = new System.Net.Sockets.TcpListener(IPAddress.Loopback, port);
         tl.Start();
         Console.WriteLine("proxy listening on 127.0.0.1:" + port);
