@@ -17,6 +17,7 @@ namespace Security.Tests
     {
         static readonly string Out = TestContext.CurrentContext.TestDirectory;
         static readonly string Stubs = Path.GetFullPath(Path.Combine(Out, "..", "stubs"));
+        static readonly string StandIn = Path.Combine(Out, "StandInServer.exe");
         Process mServer;
         string mBaseUrl;
         readonly System.Collections.Concurrent.ConcurrentQueue<string> mServerLines = new System.Collections.Concurrent.ConcurrentQueue<string>();
@@ -33,6 +34,14 @@ namespace Security.Tests
             }
         }
 
+        /// <summary>Starts a long-running mode of the stand-in server once it says it listens.</summary>
+        static Process StartStandIn(string args, string firstLine)
+        {
+            Process p = Process.Start(new ProcessStartInfo("mono", StandIn + " " + args) { UseShellExecute = false, RedirectStandardOutput = true });
+            StringAssert.StartsWith(firstLine, p.StandardOutput.ReadLine());
+            return p;
+        }
+
         [OneTimeSetUp]
         public void StartStandIns()
         {
@@ -41,11 +50,10 @@ namespace Security.Tests
             Environment.SetEnvironmentVariable("PATH", Stubs + ":" + Environment.GetEnvironmentVariable("PATH"));
             int port = 19000 + new Random().Next(500);
             mBaseUrl = "http://127.0.0.1:" + port;
-            mServer = Process.Start(new ProcessStartInfo("mono", Path.Combine(Out, "StandInServer.exe") + " serve " + port) { UseShellExecute = false, RedirectStandardOutput = true });
-            StringAssert.StartsWith("listening on", mServer.StandardOutput.ReadLine());
+            mServer = StartStandIn("serve " + port, "listening on");
             new Thread(() => { string line; while ((line = mServer.StandardOutput.ReadLine()) != null) mServerLines.Enqueue(line); }) { IsBackground = true }.Start();
             Run(Path.Combine(Stubs, "xdg-open"), "--sign-in " + mBaseUrl + " alice Wonder1and");
-            Run("mono", Path.Combine(Out, "StandInServer.exe") + " settings " + mBaseUrl + " passport R1132100001");
+            Run("mono", StandIn + " settings " + mBaseUrl + " passport R1132100001");
             loginManagerUtils.SWHttpService.mPassportUrl = null;
         }
 
@@ -102,13 +110,12 @@ namespace Security.Tests
             int proxyPort = 19600 + new Random().Next(300);
             string proxy = "http://127.0.0.1:" + proxyPort;
             string config = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-            Process proxyServer = Process.Start(new ProcessStartInfo("mono", Path.Combine(Out, "StandInServer.exe") + " proxy " + proxyPort + " " + mBaseUrl) { UseShellExecute = false, RedirectStandardOutput = true });
+            Process proxyServer = StartStandIn("proxy " + proxyPort + " " + mBaseUrl, "proxy listening");
             try
             {
-                StringAssert.StartsWith("proxy listening", proxyServer.StandardOutput.ReadLine());
                 // A passport name that only the proxy reaches, in launcher settings of their own.
                 Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
-                Run("mono", Path.Combine(Out, "StandInServer.exe") + " settings http://passport.standin:" + new Uri(mBaseUrl).Port + " passport R1132100001");
+                Run("mono", StandIn + " settings http://passport.standin:" + new Uri(mBaseUrl).Port + " passport R1132100001");
                 Func<string, int> prompts = input =>
                 {
                     ProcessStartInfo info = new ProcessStartInfo("mono", Path.Combine(Out, "Example.exe") + " tenants") { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };

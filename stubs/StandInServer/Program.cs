@@ -284,10 +284,11 @@ static class Program
                     var lines = head.Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
                     var first = lines[0].Split(' ');
                     var hs = lines.Skip(1).Select(h => h.Split(new[] { ':' }, 2)).Where(h => h.Length == 2).ToList();
-                    var len = hs.Where(h => h[0].Trim().ToLowerInvariant() == "content-length").Select(h => int.Parse(h[1].Trim())).FirstOrDefault();
+                    Func<string, string> header = name => hs.Where(h => h[0].Trim().Equals(name, StringComparison.OrdinalIgnoreCase)).Select(h => h[1].Trim()).FirstOrDefault();
+                    var len = int.Parse(header("Content-Length") ?? "0");
                     var body = new byte[len];
                     for (int i = 0, n; i < len && (n = s.Read(body, i, len - i)) > 0; i += n) { }
-                    var auth = hs.Where(h => h[0].Trim().ToLowerInvariant() == "proxy-authorization").Select(h => h[1].Trim()).FirstOrDefault() ?? "";
+                    var auth = header("Proxy-Authorization") ?? "";
                     string[] up = null, u;
                     if (auth.StartsWith("Basic ")) up = Encoding.UTF8.GetString(Convert.FromBase64String(auth.Substring(6))).Split(new[] { ':' }, 2);
                     if (up == null || up.Length != 2 || !Users.TryGetValue(up[0], out u) || u[0] != up[1])

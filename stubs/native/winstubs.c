@@ -111,39 +111,48 @@ static uint8_t *unhex(const char *s, uint32_t *n)
     return b;
 }
 
+/* The hex of UTF-16 text, without its zero, in a new string. */
+static char *hexw(const uint16_t *s)
+{
+    char *out = malloc(wlen(s) * 4 + 1);
+    hex(out, s, wlen(s) * 2);
+    return out;
+}
+
 static void store_path(char *path, size_t n)
 {
     snprintf(path, n, "%s/.standin-credentials", getenv("HOME") ? getenv("HOME") : ".");
 }
 
-/* Copies the store without the entry of this type and target; returns whether it was there. */
-static int store_remove(const uint16_t *target, uint32_t type, char **found)
+/* Looks for the entry of this type and target. With found, hands back the rest of its line; without,
+ * rewrites the store without it. Returns whether it was there. */
+static int store_scan(const uint16_t *target, uint32_t type, char **found)
 {
-    char path[4096], tmp[4112], key[8192], *line = NULL;
-    size_t cap = 0;
+    char path[4096], tmp[4112], *key, *t = hexw(target), *line = NULL;
+    size_t cap = 0, klen;
     int had = 0;
     FILE *in, *out;
     store_path(path, sizeof path);
     snprintf(tmp, sizeof tmp, "%s.new", path);
-    snprintf(key, 16, "%u ", type);
-    if (wlen(target) * 4 + 20 > sizeof key)
-        return 0;
-    hex(key + strlen(key), target, wlen(target) * 2);
-    strcat(key, " ");
+    key = malloc(strlen(t) + 16);
+    sprintf(key, "%u %s ", type, t);
+    klen = strlen(key);
     in = fopen(path, "r");
     out = found ? NULL : fopen(tmp, "w");
     while (in && getline(&line, &cap, in) > 0)
     {
-        if (strncmp(line, key, strlen(key)) == 0)
+        if (strncmp(line, key, klen) == 0)
         {
             had = 1;
             if (found)
-                *found = strdup(line + strlen(key));
+                *found = strdup(line + klen);
         }
         else if (out)
             fputs(line, out);
     }
     free(line);
+    free(key);
+    free(t);
     if (in)
         fclose(in);
     if (out)
@@ -159,7 +168,7 @@ int CredReadW(const uint16_t *target, uint32_t type, int flags, CREDENTIALW **cr
     char *rest = NULL, *user, *blob;
     CREDENTIALW *c;
     *credential = NULL;
-    if (!store_remove(target, type, &rest))
+    if (!store_scan(target, type, &rest))
         return 0;
     user = strtok(rest, " \n");
     blob = strtok(NULL, " \n");
@@ -178,16 +187,14 @@ int CredWriteW(const CREDENTIALW *c, uint32_t flags)
 {
     char path[4096], *target, *user, *blob;
     FILE *f;
-    store_remove(c->targetName, c->type, NULL);
+    store_scan(c->targetName, c->type, NULL);
     store_path(path, sizeof path);
     f = fopen(path, "a");
     if (f == NULL)
         return 0;
-    target = malloc(wlen(c->targetName) * 4 + 1);
-    user = malloc(wlen(c->userName) * 4 + 1);
+    target = hexw(c->targetName);
+    user = hexw(c->userName);
     blob = malloc(c->credentialBlobSize * 2 + 1);
-    hex(target, c->targetName, wlen(c->targetName) * 2);
-    hex(user, c->userName, wlen(c->userName) * 2);
     hex(blob, c->credentialBlob, c->credentialBlobSize);
     fprintf(f, "%u %s %s %s\n", c->type, target, user, blob);
     free(target);
@@ -199,7 +206,7 @@ int CredWriteW(const CREDENTIALW *c, uint32_t flags)
 
 int CredDeleteW(const uint16_t *target, uint32_t type, int flags)
 {
-    return store_remove(target, type, NULL);
+    return store_scan(target, type, NULL);
 }
 
 /* Reads one line of standard input after a prompt on standard error; 0 at its end. */
