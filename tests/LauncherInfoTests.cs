@@ -21,6 +21,10 @@ namespace Security.Tests
                 Assert.AreEqual("http://127.0.0.1:9/apps", SWHttpService.GetmyAppsURL());
                 Assert.AreEqual("R1", SWHttpService.mTenant);
                 Assert.AreEqual("TGT-1", SWHttpService.mCASCookie);
+
+                // Its myApps does not answer: no compass apps list, so no platform URL.
+                SWHttpService.mPlatformURL = null;
+                Assert.IsNull(new DraroTia.LoginManagerClient().getPlatformURL());
             }
             finally
             {

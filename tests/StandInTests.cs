@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Text.RegularExpressions;
 using System.Threading;
 using NUnit.Framework;
@@ -45,8 +44,6 @@ namespace Security.Tests
         [OneTimeSetUp]
         public void StartStandIns()
         {
-            // As example/App.config: Mono holds a connection until its reply is closed.
-            ServicePointManager.DefaultConnectionLimit = 1000;
             Environment.SetEnvironmentVariable("PATH", Stubs + ":" + Environment.GetEnvironmentVariable("PATH"));
             int port = 19000 + new Random().Next(500);
             mBaseUrl = "http://127.0.0.1:" + port;
@@ -62,6 +59,13 @@ namespace Security.Tests
         {
             mServer.Kill();
         }
+
+        [System.Runtime.InteropServices.DllImport("libc")]
+        static extern int open(string path, int flags);
+        [System.Runtime.InteropServices.DllImport("libc")]
+        static extern int dup(int fd);
+        [System.Runtime.InteropServices.DllImport("libc")]
+        static extern int dup2(int fd, int to);
 
         static string CasCookieInBrowserJar()
         {
@@ -140,6 +144,22 @@ namespace Security.Tests
                 Assert.AreEqual("Wonder1and", loginManagerUtils.SWHttpService.GetProxyPassword());
                 loginManagerUtils.SWHttpService.Reset();
                 Assert.AreEqual(1, prompts("alice\nWonder1and\n"));
+
+                // The other prompt, here in this process, with a user name past 16 characters.
+                string stdinFile = Path.GetTempFileName(), user, password;
+                File.WriteAllText(stdinFile, new string('u', 40) + "\nWonder1and\n");
+                int stdin = dup(0);
+                dup2(open(stdinFile, 0), 0);
+                try
+                {
+                    Assert.IsTrue(loginManagerUtils.SWHttpService.PromptForCredentials(out user, out password));
+                }
+                finally
+                {
+                    dup2(stdin, 0);
+                }
+                Assert.AreEqual(new string('u', 40), user);
+                Assert.AreEqual("Wonder1and", password);
             }
             finally
             {

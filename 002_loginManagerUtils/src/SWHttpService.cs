@@ -92,6 +92,9 @@ namespace loginManagerUtils
         [DllImport("Advapi32.dll", EntryPoint = "CredDeleteW", CharSet = CharSet.Unicode, SetLastError = true)]
         private static extern bool CredDelete(string target, CRED_TYPE type, int reservedFlag);
 
+        [DllImport("advapi32.dll", SetLastError = true)]
+        private static extern void CredFree(IntPtr buffer);
+
         /// <summary>
         /// the structure that contains the inputs and outputs from the dialog box
         /// </summary>
@@ -170,11 +173,18 @@ namespace loginManagerUtils
             byte[] bpw = System.Text.Encoding.Unicode.GetBytes(password);
             creden.credentialBlobSize = bpw.Length;
             creden.credentialBlob = Marshal.StringToCoTaskMemUni(password);
-            if (!CredWrite(ref creden, 0))
+            try
             {
-                // you can get the error code here if something goes wrong
-                // due to some mistake in the size of the credential structs
-                throw new Win32Exception(Marshal.GetLastWin32Error());
+                if (!CredWrite(ref creden, 0))
+                {
+                    // you can get the error code here if something goes wrong
+                    // due to some mistake in the size of the credential structs
+                    throw new Win32Exception(Marshal.GetLastWin32Error());
+                }
+            }
+            finally
+            {
+                Marshal.FreeCoTaskMem(creden.credentialBlob);
             }
         }
 
@@ -287,7 +297,7 @@ namespace loginManagerUtils
                                                      ref maxUserName, domainBuf, ref maxDomain, passwordBuf, ref maxPassword))
                 {
                     // The buffer from the dialog is freed with CoTaskMemFree once it has been
-                    // unpacked.
+                    // unpacked, or once unpacking has failed.
                     CoTaskMemFree(outAuthBuffer);
 
                     // only store one proxy username and password, using for SOLIDWORKS Generic requirement
@@ -306,6 +316,7 @@ namespace loginManagerUtils
                     }
                     return true;
                 }
+                CoTaskMemFree(outAuthBuffer);
             }
 
             return false;
@@ -313,8 +324,9 @@ namespace loginManagerUtils
 
         public static bool PromptForCredentials(out string user, out string password)
         {
-            StringBuilder userpassword = new StringBuilder();
-            StringBuilder username = new StringBuilder();
+            // The buffers hold 100 characters each, matching the max values passed to the dialog.
+            StringBuilder userpassword = new StringBuilder(100);
+            StringBuilder username = new StringBuilder(100);
             CREDUI_INFO credUiInfo = new CREDUI_INFO();
             credUiInfo.cbSize = Marshal.SizeOf(credUiInfo);
 
@@ -388,7 +400,7 @@ namespace loginManagerUtils
 
                 if (!credPtr.Equals(IntPtr.Zero))
                 {
-                    Marshal.DestroyStructure(credPtr, typeof(IntPtr));
+                    CredFree(credPtr);
                     credPtr = IntPtr.Zero;
                 }
             }
@@ -683,7 +695,7 @@ namespace loginManagerUtils
 
                 if (platforms != null)
                 {
-                    for (int i = 0; i <= 16; i++)
+                    for (int i = 0; i < platforms.Length && i < tenantIds.Length; i++)
                     {
                         if (platforms[i].ContainsKey("id"))
                         {
@@ -725,6 +737,8 @@ namespace loginManagerUtils
 
                 CookieCollection updatedCookies = handler.CookieContainer.GetCookies(baseUri);
 
+                using (request)
+                using (httpCheckResponse)
                 {
                     string userMeUrl = passporturl + "/api/authenticated/user/me";
                     using (HttpResponseMessage response = request.GetAsync(userMeUrl).Result)
@@ -789,6 +803,11 @@ namespace loginManagerUtils
             XmlDocument doc = new XmlDocument();
             // With no resolver set, external entities and DTDs in the XML are not fetched.
             doc.XmlResolver = null;
+            // An empty list, as GetCompassApps gives when the fetch fails, holds no app.
+            if (String.IsNullOrEmpty(iXMLStr))
+            {
+                return bSuccess;
+            }
             doc.LoadXml(iXMLStr);
             XmlNodeList appList = doc.GetElementsByTagName("app");
             for (int a = 0; a < appList.Count; a++)
@@ -1078,11 +1097,18 @@ namespace loginManagerUtils
             request.CookieContainer.Add(cookieUri, ccasc);
             try
             {
-                returndate = request.GetResponse().GetResponseStream();
+                // The reply is read whole and closed here, so its connection goes back to the pool.
+                using (WebResponse response = request.GetResponse())
+                {
+                    returndate = new MemoryStream();
+                    response.GetResponseStream().CopyTo(returndate);
+                    returndate.Position = 0;
+                }
             }
             catch
             {
-                returndate = null;
+                // A failed request reads as an empty reply, which callers treat as nothing found.
+                returndate = Stream.Null;
             }
             
             return returndate;
@@ -1394,6 +1420,8 @@ namespace loginManagerUtils
                 CookieCollection updatedCookies = handler.CookieContainer.GetCookies(baseUri);
 
                 string targetUrl = PassportUrl + querystr;
+                using (request)
+                using (httpCheckResponse)
                 using (HttpResponseMessage response = request.GetAsync(targetUrl).Result)
                 {
                     using (HttpContent content = response.Content)
@@ -1525,7 +1553,7 @@ namespace loginManagerUtils
             {
                 mTenant = (string)rtnValue;
             }
-            if (mTenant == null)
+            if (String.IsNullOrEmpty(mTenant))
             {
                 rtnValue = getValueFromHKCU(subKey, "Tenant");
 

@@ -3,7 +3,8 @@
  * ($HOME/.standin-browser/cookies.txt, curl's format) whose host matches the URL's host. Mono
  * passes the strings as UTF-8 here (CharSet.Auto).
  * advapi32.dll: CredReadW/CredWriteW/CredDeleteW keep generic credentials in
- * $HOME/.standin-credentials, a line each: type, target, user name and blob in hex.
+ * $HOME/.standin-credentials, a line each: type, target, user name and blob in hex; CredFree frees
+ * what CredReadW hands back.
  * credui.dll: the prompts read a user name and a password from standard input, a line each;
  * ole32.dll: CoTaskMemFree frees the buffer CredUIPromptForWindowsCredentials packs. */
 #include <stdint.h>
@@ -207,6 +208,16 @@ int CredWriteW(const CREDENTIALW *c, uint32_t flags)
 int CredDeleteW(const uint16_t *target, uint32_t type, int flags)
 {
     return store_scan(target, type, NULL);
+}
+
+void CredFree(CREDENTIALW *c)
+{
+    if (c == NULL)
+        return;
+    free(c->targetName);
+    free(c->userName);
+    free(c->credentialBlob);
+    free(c);
 }
 
 /* Reads one line of standard input after a prompt on standard error; 0 at its end. */
