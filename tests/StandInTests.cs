@@ -117,9 +117,16 @@ namespace Security.Tests
             Process proxyServer = StartStandIn("proxy " + proxyPort + " " + mBaseUrl, "proxy listening");
             try
             {
-                // A passport name that only the proxy reaches, in launcher settings of their own.
+                // A passport name that only the proxy reaches, in launcher settings of their own, with
+                // the cookie of a browser that signs in through the proxy from a home of its own.
                 Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
-                Run("mono", StandIn + " settings http://passport.standin:" + new Uri(mBaseUrl).Port + " passport R1132100001");
+                string passport = "http://passport.standin:" + new Uri(mBaseUrl).Port;
+                Run("env", "HOME=" + config + " http_proxy=http://alice:Wonder1and@127.0.0.1:" + proxyPort + " " + Path.Combine(Stubs, "xdg-open") + " --sign-in " + passport + " alice Wonder1and");
+                Run("env", "HOME=" + config + " mono " + StandIn + " settings " + passport + " passport R1132100001");
+                string output = null;
+                // No earlier session's cookie to fall back on.
+                using (Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey("Software\\Tellenix Systemes\\SolidWorks Shared\\Servers\\3DEXPERIENCE"))
+                    key.DeleteValue("CAS", false);
                 Func<string, int> prompts = input =>
                 {
                     ProcessStartInfo info = new ProcessStartInfo("mono", Path.Combine(Out, "Example.exe") + " tenants") { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
@@ -128,7 +135,7 @@ namespace Security.Tests
                     {
                         p.StandardInput.Write(input);
                         p.StandardInput.Close();
-                        p.StandardOutput.ReadToEnd();
+                        output = p.StandardOutput.ReadToEnd();
                         string errors = p.StandardError.ReadToEnd();
                         p.WaitForExit();
                         return Regex.Matches(errors, "proxy user name").Count;
@@ -138,6 +145,8 @@ namespace Security.Tests
                 Assert.GreaterOrEqual(prompts("alice\nwrong\n"), 1);
                 Assert.AreEqual(1, prompts("alice\nWonder1and\n"));
                 Assert.AreEqual(0, prompts(""));
+                // The cookie is checked and the platform read through the proxy with the stored credentials.
+                StringAssert.Contains("name: Alice Design", output);
 
                 loginManagerUtils.SWHttpService.InitializeProxyCredential(new Uri(proxy).Host);
                 Assert.AreEqual("alice", loginManagerUtils.SWHttpService.GetProxyUsername());

@@ -726,7 +726,8 @@ namespace loginManagerUtils
 
                 var handler = new HttpClientHandler()
                 {
-                    CookieContainer = new CookieContainer(20)
+                    CookieContainer = new CookieContainer(20),
+                    DefaultProxyCredentials = new NetworkCredential(GetProxyUsername(), GetProxyPassword())
                 };
                 handler.CookieContainer.Add(baseUri, new Cookie("CASTGC", cascookie));
 
@@ -1408,7 +1409,8 @@ namespace loginManagerUtils
 
                 var handler = new HttpClientHandler()
                 {
-                    CookieContainer = new CookieContainer(20)
+                    CookieContainer = new CookieContainer(20),
+                    DefaultProxyCredentials = new NetworkCredential(GetProxyUsername(), GetProxyPassword())
                 };
                 handler.CookieContainer.Add(baseUri, new Cookie("CASTGC", cookie));
 
