@@ -147,7 +147,7 @@ namespace loginManagerUtils
 
         [DllImport("credui")]
         private static extern CredUIReturnCodes CredUIPromptForCredentials(
-            ref CREDUI_INFO creditUR,
+            ref CREDUI_INFO credUiInfo,
             string targetName,
             IntPtr reserved1,
             int iError,
@@ -385,9 +385,9 @@ namespace loginManagerUtils
                 if (retval)
                 {
                     CREDENTIAL credStruct = (CREDENTIAL)Marshal.PtrToStructure(credPtr, typeof(CREDENTIAL));
-                    byte[] countByte = new Byte[credStruct.credentialBlobSize];
-                    Marshal.Copy(credStruct.credentialBlob, countByte, 0, credStruct.credentialBlobSize);
-                    mProxyPassword = System.Text.Encoding.Unicode.GetString(countByte);
+                    byte[] passwordBytes = new Byte[credStruct.credentialBlobSize];
+                    Marshal.Copy(credStruct.credentialBlob, passwordBytes, 0, credStruct.credentialBlobSize);
+                    mProxyPassword = System.Text.Encoding.Unicode.GetString(passwordBytes);
                     mProxyUserName = credStruct.userName;
                 }
                 else
@@ -707,7 +707,7 @@ namespace loginManagerUtils
                     }
                 }
             }
-            catch(Exception e)
+            catch(Exception)
             {
             }
             
@@ -735,8 +735,6 @@ namespace loginManagerUtils
                 // The first GET to the passport root runs before the others, so cookies set by the
                 // server are in the handler's container for the later calls.
                 var httpCheckResponse = request.GetAsync(baseUri).Result;
-
-                CookieCollection updatedCookies = handler.CookieContainer.GetCookies(baseUri);
 
                 using (request)
                 using (httpCheckResponse)
@@ -1024,11 +1022,11 @@ namespace loginManagerUtils
             // mMyAppURLsNew forces another fetch.
             if (String.IsNullOrEmpty(mMyAppURLsNew))
             {
-                string [] tenanIds = GetTenantIds();
+                string [] tenantIds = GetTenantIds();
                 string cascookie = GetCASCookie();
                 // GetTenantIds always returns a 16-slot array, so the choice of the private
                 // endpoint rests on the CAS cookie being non-empty.
-                if(tenanIds != null && tenanIds.Length>0 && !String.IsNullOrEmpty(cascookie))
+                if(tenantIds != null && tenantIds.Length>0 && !String.IsNullOrEmpty(cascookie))
                 {
                     mMyAppURLsNew = GetMyAppsUrlsPublicOrPrivate(true);
                 }
@@ -1075,14 +1073,14 @@ namespace loginManagerUtils
 
         public static Stream GetUserPlatFormData(string urlWebServices, string strHeader = "")
         {
-            Stream returndate = null;
-            string mPassportUrlTmp = GetPassportUrl();
+            Stream returnData = null;
+            string passportUrl = GetPassportUrl();
 
-            string mCasCookie = GetCASCookie();
+            string casCookie = GetCASCookie();
             // Every platform call goes through the CAS login URL with the target as its encoded
             // service parameter. The CASTGC cookie on the passport host lets the server send the
             // request on to the service.
-            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(mPassportUrlTmp + "/cas/login?service=" + HttpUtility.UrlEncode(urlWebServices));
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(passportUrl + "/cas/login?service=" + HttpUtility.UrlEncode(urlWebServices));
 
             if (request.Proxy != null)
             {
@@ -1093,26 +1091,26 @@ namespace loginManagerUtils
             request.CookieContainer = new CookieContainer();
             // The "CASTGC=" prefix is stripped because the Cookie object is given the name
             // separately.
-            Cookie ccasc = new Cookie("CASTGC", mCasCookie.Replace("CASTGC=", ""));
-            Uri cookieUri = new Uri(mPassportUrlTmp);
-            request.CookieContainer.Add(cookieUri, ccasc);
+            Cookie castgcCookie = new Cookie("CASTGC", casCookie.Replace("CASTGC=", ""));
+            Uri cookieUri = new Uri(passportUrl);
+            request.CookieContainer.Add(cookieUri, castgcCookie);
             try
             {
                 // The reply is read whole and closed here, so its connection goes back to the pool.
                 using (WebResponse response = request.GetResponse())
                 {
-                    returndate = new MemoryStream();
-                    response.GetResponseStream().CopyTo(returndate);
-                    returndate.Position = 0;
+                    returnData = new MemoryStream();
+                    response.GetResponseStream().CopyTo(returnData);
+                    returnData.Position = 0;
                 }
             }
             catch
             {
                 // A failed request reads as an empty reply, which callers treat as nothing found.
-                returndate = Stream.Null;
+                returnData = Stream.Null;
             }
             
-            return returndate;
+            return returnData;
         }
         
         public static string GetPlatformStartup()
@@ -1128,8 +1126,6 @@ namespace loginManagerUtils
             try
             {
                 StreamReader myStreamReader = new StreamReader(GetUserPlatFormData(myAppsStartup, ""));
-
-                JavaScriptSerializer serializer = new JavaScriptSerializer();
 
                 myStartup = myStreamReader.ReadToEnd();
             }
@@ -1160,7 +1156,7 @@ namespace loginManagerUtils
                     swymurl = swym["url"];
                 }
             }
-            catch (Exception e1)
+            catch (Exception)
             {
                 swymurl = "";
             }
@@ -1175,7 +1171,6 @@ namespace loginManagerUtils
             {
                 StreamReader myStreamReader = new StreamReader(GetUserPlatFormData(sUrl, ""));
 
-                JavaScriptSerializer serializer = new JavaScriptSerializer();
                 string personDataJson = myStreamReader.ReadToEnd();
 
                 dynamic strData = null;
@@ -1200,15 +1195,15 @@ namespace loginManagerUtils
 
         public static void SaveUserAvatarImage()
         {
-            string mSwymUrl = GetSwymUrl();
-            if (mSwymUrl.Length <= 0)
+            string swymUrl = GetSwymUrl();
+            if (swymUrl.Length <= 0)
             {
                 return;
             }
             // The cached cookie is used here without being validated again.
             string userNameId = GetUserNameId(GetPassportUrl(), mCASCookie);
 
-            string sUrl = mSwymUrl + "/api/user/getpicture/login/" + userNameId + "/format/normal";
+            string sUrl = swymUrl + "/api/user/getpicture/login/" + userNameId + "/format/normal";
 
             try
             {
@@ -1245,11 +1240,11 @@ namespace loginManagerUtils
             }
         }
 
-        public static bool getValidateTenentId(string mTenantid)
+        public static bool getValidateTenentId(string tenantId)
         {
             bool isValid = false;
             // For tenant "R1", the folder checked is ...\3DDrive_R1.
-            string DSDrivePath = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile) + "\\3DDrive_" + mTenantid;
+            string DSDrivePath = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile) + "\\3DDrive_" + tenantId;
             if(Directory.Exists(DSDrivePath))
             {
                 isValid = true;
@@ -1419,8 +1414,6 @@ namespace loginManagerUtils
                 // server sets land in the shared container for the requests that follow.
                 var httpCheckResponse = request.GetAsync(baseUri).Result;
 
-                CookieCollection updatedCookies = handler.CookieContainer.GetCookies(baseUri);
-
                 string targetUrl = PassportUrl + querystr;
                 using (request)
                 using (httpCheckResponse)
@@ -1443,21 +1436,21 @@ namespace loginManagerUtils
             string userNameString = "";
 
             string loginResult = GetLoginInformation(iPassportUrl, icookie);
-            string sSWLogin = "\"username\":\"";
-            int index_3denv = -1;
+            string sUserNameKey = "\"username\":\"";
+            int index_key = -1;
             if(loginResult != null)
             {
-                index_3denv = loginResult.IndexOf(sSWLogin);
+                index_key = loginResult.IndexOf(sUserNameKey);
             }
-            if (index_3denv > -1)
+            if (index_key > -1)
             {
-                int index_3env = index_3denv + sSWLogin.Length;
-                int index_3env_end = -1;
+                int index_start = index_key + sUserNameKey.Length;
+                int index_end = -1;
 
                 // The username is the text between "username":" and the next quote. For example,
                 // {"username":"jdoe",...} gives "jdoe". A missing key gives an empty string.
-                index_3env_end = loginResult.IndexOf("\"", index_3env);
-                userNameString = loginResult.Substring(index_3env, index_3env_end - index_3env);
+                index_end = loginResult.IndexOf("\"", index_start);
+                userNameString = loginResult.Substring(index_start, index_end - index_start);
             }
 
             return userNameString;
@@ -1477,22 +1470,22 @@ namespace loginManagerUtils
 
         public static bool InitializeLauncherInfo()
         {
-            string swyparam = SWSystemHelper.GetLauncherParamsFile();
+            string launcherParamsFile = SWSystemHelper.GetLauncherParamsFile();
             string varListFile = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\TellenixSystemes\\3DEXPERIENCELauncher\\varList.txt";
 
             long cplmLauncherTimeStamp = GetCPLMLauncerTimeStamp();
             long varListTimeStamp = SWSystemHelper.GetFileTimeStamp(varListFile);
-            long swyFileTimeStamp = SWSystemHelper.GetFileTimeStamp(swyparam);
+            long launcherParamsTimeStamp = SWSystemHelper.GetFileTimeStamp(launcherParamsFile);
             // The newest source of launcher settings wins. If varList.txt is newer than both the
             // parameters file and the registry launcher timestamp, it is read. Otherwise a
             // registry timestamp newer than the parameters file selects the registry. In every
             // other case the SWXAppLauncher file is used.
-            if (varListTimeStamp > swyFileTimeStamp && varListTimeStamp> cplmLauncherTimeStamp)
+            if (varListTimeStamp > launcherParamsTimeStamp && varListTimeStamp> cplmLauncherTimeStamp)
             {
                 return Get3DEXPLauncherInfo();
             }
 
-            if (cplmLauncherTimeStamp > swyFileTimeStamp)
+            if (cplmLauncherTimeStamp > launcherParamsTimeStamp)
             {
                 return GetcPLMLauncherInfo();
             }
@@ -1516,12 +1509,12 @@ namespace loginManagerUtils
         public static bool GetSWXAppLauncherInfo()
         {
             bool bRtn = false;
-            string swyparam = SWSystemHelper.GetLauncherParamsFile(); 
+            string launcherParamsFile = SWSystemHelper.GetLauncherParamsFile(); 
             
             XmlDocument myDoc = new XmlDocument();
             try
             {
-                myDoc.Load(swyparam);
+                myDoc.Load(launcherParamsFile);
                 
                 // With several matching nodes, the last one wins. A missing attribute throws,
                 // which makes the method return false.
@@ -1546,26 +1539,26 @@ namespace loginManagerUtils
 
         public static string GetCPLMTenant()
         {
-            string mTenant = "";
+            string tenant = "";
 
             string subKey = "Software\\Tellenix Systemes\\SolidWorksPDM\\Servers\\3DEXPERIENCE";
             object rtnValue = getValueFromHKCU(subKey, "TenantId");
  
             if (rtnValue != null)
             {
-                mTenant = (string)rtnValue;
+                tenant = (string)rtnValue;
             }
-            if (String.IsNullOrEmpty(mTenant))
+            if (String.IsNullOrEmpty(tenant))
             {
                 rtnValue = getValueFromHKCU(subKey, "Tenant");
 
                 if (rtnValue != null)
                 {
-                    mTenant = (string)rtnValue;
+                    tenant = (string)rtnValue;
                 }
             }
 
-            return mTenant;
+            return tenant;
         }
 
         public static bool GetcPLMLauncherInfo()
