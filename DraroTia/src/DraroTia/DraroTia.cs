@@ -635,7 +635,7 @@ namespace DraroTia
                             ref object PostData, ref object Headers, ref bool Cancel)
         {
             //This javascript exists only to fix IE 8's missing of Number.isInteger
-            string script = getPolyfillScript2();
+            string script = getIsIntegerPolyfillScript();
 
             //Fix Number.isInteger missing in IE 8
             browserControl.Document.InvokeScript("execScript", new object[] { script, "JavaScript" });
@@ -646,7 +646,7 @@ namespace DraroTia
         /// for-in loops over arrays skip it. "&gt;&gt;&gt; 0" makes length an unsigned 32-bit
         /// integer: undefined gives 0, and -1 gives 4294967295.
         /// </summary>
-        private string getPolyfillScript()
+        private string getFindIndexPolyfillScript()
         {
             return "" +
             "if (!Array.prototype.findIndex) {" +
@@ -691,7 +691,7 @@ namespace DraroTia
         /// A native Number.isInteger is kept. For example, 5 gives true, while 5.5, Infinity and
         /// "5" give false.
         /// </summary>
-        private string getPolyfillScript2()
+        private string getIsIntegerPolyfillScript()
         {
             return "" +
                "Number.isInteger = Number.isInteger || function(value) {" +
@@ -703,11 +703,11 @@ namespace DraroTia
 
         private void browserControl_DocumentCompleted(object sender, WebBrowserDocumentCompletedEventArgs e)
         {
-            string script = getPolyfillScript();
+            string script = getFindIndexPolyfillScript();
             //Fix findIndex missing in IE 8
             browserControl.Document.InvokeScript("execScript", new object[] { script, "JavaScript" });
 
-            script = getPolyfillScript2();
+            script = getIsIntegerPolyfillScript();
             //Fix Number.isInteger missing in IE 8
             browserControl.Document.InvokeScript("execScript", new object[] { script, "JavaScript" });
 
