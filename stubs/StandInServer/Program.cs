@@ -17,12 +17,12 @@ using System.Web;
 using System.Web.Script.Serialization;
 using Microsoft.Win32;
 
-class Req { public string M, Path, Accept, User; public NameValueCollection Q, F; public Dictionary<string, string> C; }
+class Request { public string Method, Path, Accept, User; public NameValueCollection Query, FormData; public Dictionary<string, string> Cookies; }
 
-class Rep
+class Reply
 {
-    public int S = 200; public string T = "text/plain", Loc, Ck; public byte[] B = new byte[0];
-    public Rep(int s = 200, string body = "", string t = "text/plain") { S = s; B = Encoding.UTF8.GetBytes(body); T = t; }
+    public int Status = 200; public string ContentType = "text/plain", Location, SetCookie; public byte[] Body = new byte[0];
+    public Reply(int status = 200, string body = "", string contentType = "text/plain") { Status = status; Body = Encoding.UTF8.GetBytes(body); ContentType = contentType; }
 }
 
 static class Program
@@ -39,7 +39,7 @@ static class Program
     static string Rnd() { return BitConverter.ToString(Bytes(16)).Replace("-", ""); }
     static string[] Lines(string f) { return File.ReadAllLines(Path.Combine(Dir, "..", "stubs", f)).Select(l => l.Trim()).Where(l => l.Length > 0 && l[0] != '#').ToArray(); }
     static void LoadUsers() { foreach (var l in Lines("users.txt")) { var p = l.Split(new[] { ':' }, 4); Users[p[0]] = p.Skip(1).ToArray(); } }
-    static Rep Json(object o, int s = 200) { return new Rep(s, Js.Serialize(o), "application/json"); }
+    static Reply Json(object o, int s = 200) { return new Reply(s, Js.Serialize(o), "application/json"); }
 
     static int Main(string[] a)
     {
@@ -101,36 +101,36 @@ static class Program
         try
         {
             var q = c.Request;
-            var r = new Req { M = q.HttpMethod, Path = q.Url.AbsolutePath, Accept = q.Headers["Accept"] ?? "", Q = q.QueryString, C = new Dictionary<string, string>() };
+            var r = new Request { Method = q.HttpMethod, Path = q.Url.AbsolutePath, Accept = q.Headers["Accept"] ?? "", Query = q.QueryString, Cookies = new Dictionary<string, string>() };
             foreach (var kv in (q.Headers["Cookie"] ?? "").Split(';'))
             {
                 int i = kv.IndexOf('=');
-                if (i > 0) r.C[kv.Substring(0, i).Trim()] = kv.Substring(i + 1).Trim();
+                if (i > 0) r.Cookies[kv.Substring(0, i).Trim()] = kv.Substring(i + 1).Trim();
             }
-            using (var s = new StreamReader(q.InputStream)) r.F = HttpUtility.ParseQueryString(q.HasEntityBody ? s.ReadToEnd() : "");
+            using (var s = new StreamReader(q.InputStream)) r.FormData = HttpUtility.ParseQueryString(q.HasEntityBody ? s.ReadToEnd() : "");
             string t;
-            if (r.C.TryGetValue("CASTGC", out t)) Tgts.TryGetValue(t, out r.User);
+            if (r.Cookies.TryGetValue("CASTGC", out t)) Tgts.TryGetValue(t, out r.User);
             var p = Handle(r);
-            o.StatusCode = p.S;
-            o.ContentType = p.T;
-            if (p.Loc != null) o.AddHeader("Location", p.Loc);
-            if (p.Ck != null) o.AddHeader("Set-Cookie", p.Ck);
-            o.ContentLength64 = p.B.Length;
-            o.OutputStream.Write(p.B, 0, p.B.Length);
+            o.StatusCode = p.Status;
+            o.ContentType = p.ContentType;
+            if (p.Location != null) o.AddHeader("Location", p.Location);
+            if (p.SetCookie != null) o.AddHeader("Set-Cookie", p.SetCookie);
+            o.ContentLength64 = p.Body.Length;
+            o.OutputStream.Write(p.Body, 0, p.Body.Length);
         }
         catch (Exception e) { Console.Error.WriteLine(e); o.StatusCode = 500; }
         try { o.Close(); } catch { }
     }
 
-    static Rep Form(string action, string err)
+    static Reply Form(string action, string err)
     {
-        return new Rep(200, "<html><body><p>" + HttpUtility.HtmlEncode(err) + "</p><form method=\"post\" action=\"" + HttpUtility.HtmlAttributeEncode(action)
+        return new Reply(200, "<html><body><p>" + HttpUtility.HtmlEncode(err) + "</p><form method=\"post\" action=\"" + HttpUtility.HtmlAttributeEncode(action)
             + "\"><input name=\"username\"/><input name=\"password\" type=\"password\"/><button>Sign in</button></form></body></html>", "text/html");
     }
 
     static bool Local(string s) { return s != null && (s == Base || s.StartsWith(Base + "/")); }
     static string Plus(string url, string q) { return url + (url.Contains("?") ? "&" : "?") + q; }
-    static Rep Redirect(string loc) { return new Rep(302) { Loc = loc }; }
+    static Reply Redirect(string loc) { return new Reply(302) { Location = loc }; }
     static object Me(string u) { return new { username = u, tenant = Users[u][1] }; }
     static object Platform(string[] u, bool services)
     {
@@ -138,71 +138,71 @@ static class Program
         return new { id = u[1], name = u[2], services = new[] { new { id = "3ddashboard", url = Base + "/dashboard" }, new { id = "3dspace", url = Base + "/space" }, new { id = "registry", url = Base + "/registry" } } };
     }
 
-    static Rep Handle(Req r)
+    static Reply Handle(Request r)
     {
-        string p = r.Path, svc = r.Q["service"], u = r.User;
+        string p = r.Path, svc = r.Query["service"], u = r.User;
         bool json = r.Accept.Contains("application/json");
-        if (r.M == "POST" && (p == "/" || p == "/nidp/app/login" || p == "/cas/login"))
+        if (r.Method == "POST" && (p == "/" || p == "/nidp/app/login" || p == "/cas/login"))
         {
-            string n = r.F["username"], pw = r.F["password"];
-            if (string.IsNullOrEmpty(n)) return new Rep(400, "missing username");
+            string n = r.FormData["username"], pw = r.FormData["password"];
+            if (string.IsNullOrEmpty(n)) return new Reply(400, "missing username");
             string[] e;
             if (!Users.TryGetValue(n, out e) || e[0] != pw)
                 return json ? Json(new { error = "invalid user name or password" }, 401) : Form(p + (svc != null ? "?service=" + Uri.EscapeDataString(svc) : ""), "Invalid user name or password.");
             string tgt = "TGT-" + Rnd();
             Tgts[tgt] = n;
             var ok = json ? Json(new { username = n, access_token = tgt }) : Redirect(Local(svc) ? svc : Base + "/3DPassport/my-profile");
-            ok.Ck = "CASTGC=" + tgt + "; Path=/";
+            ok.SetCookie = "CASTGC=" + tgt + "; Path=/";
             return ok;
         }
-        if (r.M == "POST" && p == "/hbm/oauth/token") return Token(r.F);
-        if (r.M != "GET") return new Rep(405, "method not allowed");
+        if (r.Method == "POST" && p == "/hbm/oauth/token") return Token(r.FormData);
+        if (r.Method != "GET") return new Reply(405, "method not allowed");
         switch (p)
         {
-            case "/": return new Rep(200, "ok");
+            case "/": return new Reply(200, "ok");
             case "/nidp/app/login": return Form("/nidp/app/login", "");
             case "/cas/login":
                 if (u == null) return Form("/cas/login" + (svc != null ? "?service=" + Uri.EscapeDataString(svc) : ""), "");
                 if (svc == null) return Redirect(Base + "/3DPassport/my-profile");
                 if (!Local(svc)) return Redirect(Plus(svc, "ticket=ST-" + Rnd()));
                 var s = new Uri(svc);
-                return Handle(new Req { M = "GET", Path = s.AbsolutePath, Accept = r.Accept, Q = HttpUtility.ParseQueryString(s.Query), F = new NameValueCollection(), C = r.C, User = u });
+                return Handle(new Request { Method = "GET", Path = s.AbsolutePath, Accept = r.Accept, Query = HttpUtility.ParseQueryString(s.Query), FormData = new NameValueCollection(), Cookies = r.Cookies, User = u });
             case "/3DPassport/my-profile":
                 return u != null ? Json(Me(u)) : Redirect(Base + "/cas/login?service=" + Uri.EscapeDataString(Base + "/3DPassport/my-profile"));
-            case "/api/authenticated/user/me": return u != null ? Json(Me(u)) : new Rep(401, "unauthorized");
+            case "/api/authenticated/user/me": return u != null ? Json(Me(u)) : new Reply(401, "unauthorized");
             case "/cas/logout":
                 string t;
-                if (r.C.TryGetValue("CASTGC", out t)) Tgts.TryRemove(t, out t);
-                return new Rep(200, "signed out") { Ck = "CASTGC=; Path=/; Expires=Thu, 01 Jan 1970 00:00:00 GMT" };
+                if (r.Cookies.TryGetValue("CASTGC", out t)) Tgts.TryRemove(t, out t);
+                return new Reply(200, "signed out") { SetCookie = "CASTGC=; Path=/; Expires=Thu, 01 Jan 1970 00:00:00 GMT" };
             case "/myapps/api/v1/public/services/":
                 return Json(new { platforms = Users.Values.GroupBy(x => x[1]).Select(g => Platform(g.First(), true)) });
             case "/space/":
-                string tn = r.Q["tenant"];
-                if (u == null || tn != Users[u][1]) return new Rep(403, "forbidden");
+                string tn = r.Query["tenant"];
+                if (u == null || tn != Users[u][1]) return new Reply(403, "forbidden");
                 string ss = Rnd();
                 Spaces[ss] = tn;
-                return new Rep(200, "ok") { Ck = "SPACESESSION=" + ss + "; Path=/space" };
+                return new Reply(200, "ok") { SetCookie = "SPACESESSION=" + ss + "; Path=/space" };
             case "/space/ticket/get":
                 string sid, st;
-                return new Rep(200, r.C.TryGetValue("SPACESESSION", out sid) && Spaces.TryGetValue(sid, out st) && st == r.Q["tenant"]
+                return new Reply(200, r.Cookies.TryGetValue("SPACESESSION", out sid) && Spaces.TryGetValue(sid, out st) && st == r.Query["tenant"]
                     ? "ticket=" + Rnd() + "\nstatus=success" : "status=failure");
-            case "/hbm/oauth/authorize": return Authorize(r.Q);
+            case "/hbm/oauth/authorize": return Authorize(r.Query);
         }
         bool pic = p.StartsWith("/swym/api/user/getpicture/login/") && p.EndsWith("/format/normal");
         if (!pic && !new[] { "/myapps/api/v1/services/", "/myapps/api/pull/self", "/myapps/apps/compassrich", "/myapps/user/startup", "/swym/api/index/tk" }.Contains(p))
-            return new Rep(404, "not found");
-        if (u == null) return new Rep(401, "unauthorized");
+            return new Reply(404, "not found");
+        if (u == null) return new Reply(401, "unauthorized");
         if (pic)
         {
             string n = p.Split('/')[6];
-            if (!Users.ContainsKey(n)) return new Rep(404, "not found");
+            if (!Users.ContainsKey(n)) return new Reply(404, "not found");
             int h = n.Aggregate(17, (a, ch) => a * 31 + ch) & 0xFFFFFF;
             using (var b = new Bitmap(64, 64))
             using (var m = new MemoryStream())
             {
                 using (var g = Graphics.FromImage(b)) g.Clear(Color.FromArgb(255, Color.FromArgb(h)));
                 b.Save(m, ImageFormat.Png);
-                return new Rep(200, "", "image/png") { B = m.ToArray() };
+                return new Reply(200, "", "image/png") { Body = m.ToArray() };
             }
         }
         switch (p)
@@ -210,13 +210,13 @@ static class Program
             case "/myapps/api/v1/services/": return Json(new { platforms = new[] { Platform(Users[u], true) } });
             case "/myapps/api/pull/self": return Json(new { platforms = new[] { Platform(Users[u], false) } });
             case "/myapps/apps/compassrich":
-                return new Rep(200, "<apps><app><ID>X3Ddash_AP</ID><launchINFOS>" + SecurityElement.Escape(Base) + "/dashboard</launchINFOS></app></apps>", "text/xml");
+                return new Reply(200, "<apps><app><ID>X3Ddash_AP</ID><launchINFOS>" + SecurityElement.Escape(Base) + "/dashboard</launchINFOS></app></apps>", "text/xml");
             case "/myapps/user/startup": return Json(new { swym = new[] { new { url = Base + "/swym" } } });
             default: return Json(new { result = new { ServerToken = Rnd() } });
         }
     }
 
-    static Rep Authorize(NameValueCollection q)
+    static Reply Authorize(NameValueCollection q)
     {
         string cl = q["client_id"], ru = q["redirect_uri"], state = q["state"];
         Uri uri;
@@ -231,7 +231,7 @@ static class Program
     static string B64(byte[] b) { return Convert.ToBase64String(b).TrimEnd('=').Replace('+', '-').Replace('/', '_'); }
     static string B64(string s) { return B64(Encoding.UTF8.GetBytes(s)); }
 
-    static Rep Token(NameValueCollection f)
+    static Reply Token(NameValueCollection f)
     {
         string code = f["code"] ?? "";
         string[] c;
